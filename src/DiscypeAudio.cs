@@ -20,6 +20,51 @@ namespace DiscypeAudio
         void GetNextPacketSize(out uint numFramesInNextPacket);
     }
 
+    [ComImport]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    [Guid("1CB9AD4C-DBFA-4C32-B178-C2F568A703B2")]
+    interface IAudioClient
+    {
+        void Initialize(int shareMode, uint streamFlags, long bufferDuration, long periodicity,
+                        IntPtr format, IntPtr audioSessionGuid);
+        void GetBufferSize(out uint numBufferFrames);
+        void GetStreamLatency(out long latency);
+        void GetCurrentPadding(out uint numPaddingFrames);
+        void IsFormatSupported(int shareMode, IntPtr format, out IntPtr closestMatch);
+        void GetMixFormat(out IntPtr deviceFormat);
+        void GetDevicePeriod(out long defaultPeriod, out long minimumPeriod);
+        void Start();
+        void Stop();
+        void Reset();
+        void SetEventHandle(IntPtr eventHandle);
+        void GetService([MarshalAs(UnmanagedType.LPStruct)] Guid riid,
+                        [MarshalAs(UnmanagedType.IUnknown)] out object service);
+    }
+
+    [ComImport]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    [Guid("72A22D78-CDE4-431D-B8CC-843A71199B6D")]
+    interface IActivateAudioInterfaceAsyncOperation
+    {
+        void GetActivateResult(out int activateResult,
+                               [MarshalAs(UnmanagedType.IUnknown)] out object activatedInterface);
+    }
+
+    [ComImport]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    [Guid("41D949AB-9862-444A-80F6-C261334DA5EB")]
+    interface IActivateAudioInterfaceCompletionHandler
+    {
+        void ActivateCompleted(IActivateAudioInterfaceAsyncOperation activateOperation);
+    }
+
+    [ComImport]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    [Guid("94EA2B94-E9CC-49E0-C0FF-EE64CA8F5B90")]
+    interface IAgileObject
+    {
+    }
+
     [StructLayout(LayoutKind.Sequential)]
     struct AudioClientActivationParams
     {
@@ -29,6 +74,27 @@ namespace DiscypeAudio
         /// 0 captures only the target, and 1 captures everything except it.
         /// </summary>
         public int ProcessLoopbackMode;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    struct PropVariantBlob
+    {
+        public ushort vt;
+        public ushort wReserved1, wReserved2, wReserved3;
+        public uint cbSize;
+        public IntPtr pBlobData;
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 2)]
+    struct WaveFormatEx
+    {
+        public ushort wFormatTag;
+        public ushort nChannels;
+        public uint nSamplesPerSec;
+        public uint nAvgBytesPerSec;
+        public ushort nBlockAlign;
+        public ushort wBitsPerSample;
+        public ushort cbSize;
     }
 
     class CompletionHandler : IActivateAudioInterfaceCompletionHandler, IAgileObject
