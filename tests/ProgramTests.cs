@@ -55,7 +55,7 @@ namespace DiscypeAudio.Tests
             Assert.True(p.WaitForExit(10000));
             Assert.Equal(code, p.ExitCode);
         }
-    
+
         [Fact]
         public void IncludePidWritesThatProcessAudioThenZeros()
         {
