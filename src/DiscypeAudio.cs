@@ -256,7 +256,7 @@ namespace DiscypeAudio
 
                 var stdout = Console.OpenStandardOutput();
                 // 48000 × 4 = 192000 bytes, one second of audio.
-                byte[] buf = new byte[48000 * BYTES_PER_FRAME]; // 1s scratch, cresce se precisar
+                byte[] buf = new byte[SAMPLE_RATE * BYTES_PER_FRAME]; // 1s scratch, cresce se precisar
                 client.Start();
                 // Sent only after Start, so the host knows PCM follows on stdout.
                 Console.Error.WriteLine("READY pid=" + pid + " mode=" + (mode == 0 ? "include" : "exclude"));
