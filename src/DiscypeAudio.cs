@@ -232,10 +232,10 @@ namespace DiscypeAudio
                 var wfx = new WaveFormatEx
                 {
                     wFormatTag = 1,                          // PCM
-                    nChannels = (ushort)CHANNELS,
+                    nChannels = CHANNELS,
                     nSamplesPerSec = SAMPLE_RATE,
                     wBitsPerSample = 16,
-                    nBlockAlign = (ushort)BYTES_PER_FRAME,
+                    nBlockAlign = BYTES_PER_FRAME,
                     nAvgBytesPerSec = SAMPLE_RATE * BYTES_PER_FRAME,
                     cbSize = 0
                 };
