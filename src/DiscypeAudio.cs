@@ -107,9 +107,7 @@ namespace DiscypeAudio
         {
             try
             {
-                int hr; object unk;
-                op.GetActivateResult(out hr, out unk);
-                Result = hr; Client = unk;
+                op.GetActivateResult(out Result, out Client);
             }
             catch (Exception e) { Result = Marshal.GetHRForException(e); }
             Done.Set();
